@@ -1,0 +1,3 @@
+namespace dalrimex.Core.Helpers;
+
+public sealed record Country(string Cca2, string Cca3, string Name);

@@ -1,0 +1,11 @@
+using System;
+
+namespace dalrimex.Core.Interfaces.DomainEvent;
+
+public interface IDomainEvent
+{
+    /// <summary>
+    /// Moment the event was raised, used to tell events apart in time.
+    /// </summary>
+    DateTime TriggeredOn { get; }
+}

@@ -1,22 +1,15 @@
 using System.Collections.Concurrent;
 using System.Linq.Expressions;
-using dalrimex.Core.Dtos.ApiResponses;
 using dalrimex.Core.Dtos.DomainEvents;
 using dalrimex.Core.Extensions;
 using dalrimex.Core.Extensions.Persistence;
 using dalrimex.Core.Helpers;
 using dalrimex.Core.Interfaces.DomainEvent;
 using dalrimex.Core.Interfaces.Entity;
-using dalrimex.Core.Interfaces.Persistence.DbContext;
-using dalrimex.Core.Interfaces.Persistence.Repository;
-using dalrimex.Core.Interfaces.Persistence.SieveProcessor;
-using dalrimex.Core.Interfaces.Persistence.UnitOfWork;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Npgsql;
-using Sieve.Models;
-using Sieve.Services;
 
 namespace dalrimex.Core.Base;
 

@@ -46,7 +46,7 @@ public static class ProgramHelpers
 
                 builder.AllowAnyHeader();
                 builder.AllowAnyMethod();
-                builder.WithExposedPaginationHeaders();
+                Extensions.CorsPolicyBuilderExtensions.WithExposedPaginationHeaders(builder);
                 builder.WithExposedHeaders(HeaderNames.Location);
             });
         });

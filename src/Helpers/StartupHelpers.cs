@@ -5,7 +5,6 @@ using System.Security.Claims;
 using System.Threading.Tasks;
 using dalrimex.Core.Extensions.Host;
 using dalrimex.CQRS.Helpers;
-using dalrimex.Validation.Helpers;
 using dalrimex.Core.Configuration;
 using dalrimex.Core.Interfaces.DomainEvent;
 using dalrimex.Core.Exceptions;
@@ -113,7 +112,7 @@ public static class StartupHelpers
         options.GetTraceId = ctx => ctx.TraceIdentifier;
         // Runs after GetTraceId is set and before the mappings here, so the shared validation
         // mappings are registered first.
-        dalrimex.Validation.Helpers.StartupHelpers.ConfigureProblemDetailOptions(options);
+        Extensions.ProblemDetailExtensions.ConfigureProblemDetailOptions(options);
         options.MapToStatusCode<HttpBadRequestException>(400);
         options.MapToStatusCode<SieveException>(400);
         options.MapToStatusCode<HttpUnauthorizedException>(401);

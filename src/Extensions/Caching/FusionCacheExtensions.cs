@@ -64,7 +64,7 @@ public static class FusionCacheExtensions
     {
         var builder = (string.IsNullOrWhiteSpace(cacheName)
                 ? services.AddFusionCache()
-                : services.AddFusionCache(cacheName)
+                : FusionCacheServiceCollectionExtensions.AddFusionCache(services, cacheName)
             )
             .WithSerializer(new FusionCacheSystemTextJsonSerializer())
             .WithDistributedCache(sp => new RedisCache(new RedisCacheOptions

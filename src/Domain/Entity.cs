@@ -2,7 +2,7 @@ using dalrimex.Core.Interfaces.DomainEvent;
 
 namespace dalrimex.Core.Domain;
 
-public abstract class Entity : IEntity
+public abstract class Entity : IEntity, Interfaces.Entity.IEntity
 {
     /// <summary>
     /// The constructor starts this as an empty list. An object initializer can still replace it at

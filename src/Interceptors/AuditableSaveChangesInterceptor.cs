@@ -29,6 +29,13 @@ public sealed class AuditableSaveChangesInterceptor : SaveChangesInterceptor
     /// </summary>
     private readonly ConcurrentDictionary<Type, ConcurrentDictionary<EntityState, ConcurrentQueue<EntityOriginalValue>>> _entitiesByStateByType = new();
 
+    /// <summary>
+    /// The entries carrying events and their audit entries, taken before the save, while EF still holds
+    /// their states and original values and has not detached deleted rows.
+    /// </summary>
+    private EntityEntry<IEntity>[] _entriesWithEvents = [];
+    private List<AuditEntry> _auditEntries = [];
+
     public AuditableSaveChangesInterceptor(
         ILogger<AuditableSaveChangesInterceptor> logger,
         IDomainEventBus domainEventBus,
@@ -54,6 +61,7 @@ public sealed class AuditableSaveChangesInterceptor : SaveChangesInterceptor
             // events are read from the same tracked state the save will write.
             ManageAuditableEntities(eventData.Context);
             ManageSynchronizableEntities(eventData.Context);
+            CollectEntriesWithEvents(eventData.Context);
         }
 
         return base.SavingChanges(eventData, result);
@@ -68,6 +76,7 @@ public sealed class AuditableSaveChangesInterceptor : SaveChangesInterceptor
         {
             ManageAuditableEntities(eventData.Context);
             ManageSynchronizableEntities(eventData.Context);
+            CollectEntriesWithEvents(eventData.Context);
         }
 
         return base.SavingChangesAsync(eventData, result, cancellationToken);
@@ -79,16 +88,9 @@ public sealed class AuditableSaveChangesInterceptor : SaveChangesInterceptor
     {
         if (eventData.Context is not null)
         {
-            // Only entries that already carry events are collected. Entries that went into the
-            // bulk queues have none and are published separately.
-            var entries = eventData.Context.ChangeTracker
-                .Entries<IEntity>()
-                .Where(e => e.Entity.DomainEvents.Count > 0)
-                .ToArray();
-
             // The synchronous path blocks on the async work, since SavedChanges cannot await.
-            InsertAuditEntriesAsync(entries).AsTask().GetAwaiter().GetResult();
-            PublishDomainEventsAsync(entries).GetAwaiter().GetResult();
+            InsertAuditEntriesAsync(_auditEntries).AsTask().GetAwaiter().GetResult();
+            PublishDomainEventsAsync(_entriesWithEvents).GetAwaiter().GetResult();
         }
 
         return base.SavedChanges(eventData, result);
@@ -102,24 +104,54 @@ public sealed class AuditableSaveChangesInterceptor : SaveChangesInterceptor
     {
         if (eventData.Context is not null)
         {
-            var entries = eventData.Context.ChangeTracker
-                .Entries<IEntity>()
-                .Where(e => e.Entity.DomainEvents.Count > 0)
-                .ToArray();
-
-
-            await InsertAuditEntriesAsync(entries, cancellationToken);
-            await PublishDomainEventsAsync(entries, cancellationToken);
+            await InsertAuditEntriesAsync(_auditEntries, cancellationToken);
+            await PublishDomainEventsAsync(_entriesWithEvents, cancellationToken);
         }
 
         return await base.SavedChangesAsync(eventData, result, cancellationToken);
     }
 
 
-    private async ValueTask InsertAuditEntriesAsync(EntityEntry<IEntity>[] entries, CancellationToken ct = default)
+    private async ValueTask InsertAuditEntriesAsync(List<AuditEntry> auditEntries, CancellationToken ct = default)
     {
-        // The result is unused, so this method currently writes no audit entries.
-        var notEmpty = entries.Any();
+        if (auditEntries.Count == 0)
+            return;
+
+        await using var auditDbContext = await _auditDbContextFactory.CreateDbContextAsync(ct);
+        auditDbContext.AuditEntries.AddRange(auditEntries);
+        await auditDbContext.SaveChangesAsync(ct);
+    }
+
+    /// <summary>
+    /// Only entries that already carry events are collected. Entries that went into the bulk queues
+    /// have none and are published separately.
+    /// </summary>
+    private void CollectEntriesWithEvents(DbContext dbContext)
+    {
+        var utcNow = DateTime.UtcNow;
+        _entriesWithEvents = dbContext.ChangeTracker
+            .Entries<IEntity>()
+            .Where(e => e.Entity.DomainEvents.Count > 0)
+            .ToArray();
+        _auditEntries = _entriesWithEvents
+            .Where(e => e.State is EntityState.Added or EntityState.Modified or EntityState.Deleted)
+            .Select(e => new AuditEntry
+            {
+                EntityName = e.Entity.GetType().Name,
+                Action = e.State.ToString(),
+                CreatedAt = utcNow,
+                User = _user,
+                Changes = e.Properties
+                    .Where(p => e.State != EntityState.Modified || p.IsModified)
+                    .Select(p => new AuditEntryChanges
+                    {
+                        PropertyName = p.Metadata.Name,
+                        OriginalValue = e.State == EntityState.Added ? null : p.OriginalValue?.ToString(),
+                        CurrentValue = e.State == EntityState.Deleted ? null : p.CurrentValue?.ToString()
+                    })
+                    .ToList()
+            })
+            .ToList();
     }
 
     private void ManageAuditableEntities(DbContext dbContext)

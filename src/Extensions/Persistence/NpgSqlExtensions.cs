@@ -103,7 +103,7 @@ public static partial class NpgSqlExtensions
     public static string ToSnakeCase(this string input) =>
         string.IsNullOrEmpty(input) ?
         input :
-        StartUnderscoreRegex().Match(input) + SnakeCaseRegex().Replace(input, "$1_$2").ToLowerInvariant();
+        StartUnderscoreRegex().Match(input) + SnakeCaseRegex().Replace(input.TrimStart('_'), "$1_$2").ToLowerInvariant();
 
     [GeneratedRegex("^_+")]
     private static partial Regex StartUnderscoreRegex();

@@ -1,8 +1,9 @@
 using System;
+using MediatR;
 
 namespace dalrimex.Core.Interfaces.DomainEvent;
 
-public interface IDomainEvent
+public interface IDomainEvent : INotification
 {
     /// <summary>
     /// Moment the event was raised, used to tell events apart in time.

@@ -1,11 +1,12 @@
 namespace dalrimex.Core.Exceptions;
 
 /// <summary>
-/// Maps to HTTP 403. Type is inherited from the base class, so it keeps the 500 reference.
+/// Maps to HTTP 403.
 /// </summary>
 public class HttpForbiddenException : HttpResponseException
 {
     public override short StatusCode { get; set; } = 403;
+    public override string Type { get; set; } = "https://tools.ietf.org/html/rfc7231#section-6.5.3";
     public override string Title { get; set; } = "You are not allowed to access this ressource.";
 
     public HttpForbiddenException() { }

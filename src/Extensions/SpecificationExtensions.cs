@@ -14,6 +14,6 @@ namespace dalrimex.Core.Extensions
         public static IEnumerable<TSource> WithSpecification<TSource>(
         this IEnumerable<TSource> enumerable,
         ISpecification<TSource> specification,
-        ISpecificationEvaluator? evaluator = null) where TSource : class => enumerable.AsQueryable().WithSpecification(specification, evaluator);
+        ISpecificationEvaluator? evaluator = null) where TSource : class => QueryableExtensions.WithSpecification(enumerable.AsQueryable(), specification, evaluator);
     }
 }

@@ -128,6 +128,8 @@ public static class ProgramHelpers
                 options.Authority = apiConfiguration.IdentityServerBaseUrl;
                 options.RequireHttpsMetadata = apiConfiguration.RequireHttpsMetadata;
                 options.Audience = apiConfiguration.OidcApiName;
+                // The JwtSecurityTokenHandler validates into the JwtSecurityToken that GetUserInfo reads.
+                options.UseSecurityTokenValidators = true;
                 // Tokens are allowed only five seconds of clock drift, so expiry is enforced
                 // almost exactly.
                 options.TokenValidationParameters.ClockSkew = TimeSpan.FromSeconds(5);

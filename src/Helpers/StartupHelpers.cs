@@ -147,6 +147,8 @@ public static class StartupHelpers
                 options.Authority = apiConfiguration.IdentityServerBaseUrl;
                 options.RequireHttpsMetadata = apiConfiguration.RequireHttpsMetadata;
                 options.Audience = apiConfiguration.OidcApiName;
+                // The JwtSecurityTokenHandler validates into the JwtSecurityToken that GetUserInfo reads.
+                options.UseSecurityTokenValidators = true;
                 // Token lifetime checks tolerate only 5 seconds of clock difference, so a token is
                 // rejected about 5 seconds after it expires.
                 options.TokenValidationParameters.ClockSkew = TimeSpan.FromSeconds(5);

@@ -5,7 +5,7 @@ set -euo pipefail
 cd "$(dirname "$0")"
 
 need=()
-command -v pg_ctlcluster >/dev/null || need+=(postgresql postgresql-contrib)
+ls /usr/lib/postgresql/*/bin/postgres >/dev/null 2>&1 || need+=(postgresql postgresql-contrib)
 command -v redis-server >/dev/null || need+=(redis-server)
 [ -f /usr/share/iso-codes/json/iso_3166-1.json ] || need+=(iso-codes)
 if [ ${#need[@]} -gt 0 ]; then

@@ -117,7 +117,7 @@ public class DomainEventTests
     }
 
     [Fact]
-    public async Task Stamp_and_key_survive_an_update_in_the_database_and_column_defaults_fill_raw_inserts()
+    public async Task Creation_stamp_survives_an_update_and_column_defaults_and_snake_case_names_hold_in_the_database()
     {
         var database = Services.FreshDatabase("events_stamp");
         await using var provider = Provider(s => s.AddDbContext<ShopContext>(o => o.UseNpgsql(database)));

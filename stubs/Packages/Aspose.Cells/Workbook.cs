@@ -20,27 +20,22 @@ public class Workbook
 
     public WorksheetCollection Worksheets { get; }
 
-    public void Save(Stream stream, SaveFormat saveFormat)
-    {
-        foreach (var worksheet in Worksheets.Sheets)
-            worksheet.Apply();
-        _workbook.SaveAs(stream);
-    }
+    public void Save(Stream stream, SaveFormat saveFormat) => _workbook.SaveAs(stream);
 }
 
 public class WorksheetCollection
 {
-    internal List<Worksheet> Sheets { get; } = [];
+    private readonly List<Worksheet> _sheets = [];
 
     /// <summary>
     /// Like a new Aspose workbook, a new collection holds one sheet.
     /// </summary>
     internal WorksheetCollection(XLWorkbook workbook)
     {
-        Sheets.Add(new Worksheet(workbook.AddWorksheet("Sheet1")));
+        _sheets.Add(new Worksheet(workbook.AddWorksheet("Sheet1")));
     }
 
-    public Worksheet this[int index] => Sheets[index];
+    public Worksheet this[int index] => _sheets[index];
 }
 
 public class Worksheet
@@ -49,7 +44,7 @@ public class Worksheet
     {
         Sheet = sheet;
         Cells = new Cells(sheet);
-        ListObjects = new ListObjectCollection();
+        ListObjects = new ListObjectCollection(sheet);
     }
 
     internal IXLWorksheet Sheet { get; }
@@ -65,20 +60,6 @@ public class Worksheet
     public ListObjectCollection ListObjects { get; }
 
     public void AutoFitColumns() => Sheet.Columns().AdjustToContents();
-
-    /// <summary>
-    /// Tables are written at save time, as their options may change after they are added.
-    /// </summary>
-    internal void Apply()
-    {
-        foreach (var listObject in ListObjects.Items)
-        {
-            var table = Sheet.Range(listObject.FirstRow + 1, listObject.FirstColumn + 1, listObject.LastRow + 1, listObject.LastColumn + 1)
-                .CreateTable();
-            table.ShowHeaderRow = listObject.HasHeaders;
-            table.EmphasizeFirstColumn = listObject.ShowTableStyleFirstColumn;
-        }
-    }
 }
 
 public class Cells(IXLWorksheet sheet)
@@ -94,11 +75,11 @@ public class Cell(IXLCell cell)
     public void PutValue(string value) => cell.Value = value;
 }
 
-public class ListObjectCollection
+public class ListObjectCollection(IXLWorksheet sheet)
 {
-    internal List<ListObject> Items { get; } = [];
+    private readonly List<ListObject> _items = [];
 
-    public ListObject this[int index] => Items[index];
+    public ListObject this[int index] => _items[index];
 
     /// <summary>
     /// Zero-based, inclusive bounds; returns the index of the new table.
@@ -107,18 +88,18 @@ public class ListObjectCollection
     {
         if (totalRows < firstRow || totalColumns < firstColumn)
             throw new ArgumentException("The table range is empty.");
-        Items.Add(new ListObject(firstRow, firstColumn, totalRows, totalColumns, hasHeaders));
-        return Items.Count - 1;
+        var table = sheet.Range(firstRow + 1, firstColumn + 1, totalRows + 1, totalColumns + 1).CreateTable();
+        table.ShowHeaderRow = hasHeaders;
+        _items.Add(new ListObject(table));
+        return _items.Count - 1;
     }
 }
 
-public class ListObject(int firstRow, int firstColumn, int lastRow, int lastColumn, bool hasHeaders)
+public class ListObject(IXLTable table)
 {
-    internal int FirstRow { get; } = firstRow;
-    internal int FirstColumn { get; } = firstColumn;
-    internal int LastRow { get; } = lastRow;
-    internal int LastColumn { get; } = lastColumn;
-    internal bool HasHeaders { get; } = hasHeaders;
-
-    public bool ShowTableStyleFirstColumn { get; set; }
+    public bool ShowTableStyleFirstColumn
+    {
+        get => table.EmphasizeFirstColumn;
+        set => table.EmphasizeFirstColumn = value;
+    }
 }

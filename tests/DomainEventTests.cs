@@ -59,7 +59,8 @@ public class ShopContext(DbContextOptions options, IDomainEventBus bus, IHttpCon
 public class PlainContext(DbContextOptions<PlainContext> options) : DbContext(options)
 {
     public DbSet<Item> Items => Set<Item>();
-    protected override void OnModelCreating(ModelBuilder modelBuilder) => modelBuilder.Entity<Item>().Ignore(x => x.DomainEvents);
+    protected override void OnModelCreating(ModelBuilder modelBuilder)
+        => modelBuilder.Entity<Item>(b => { b.Ignore(x => x.DomainEvents); b.Property(x => x.Id).HasDefaultValueSql("gen_random_uuid()"); });
 }
 
 public class DomainEventTests
@@ -174,6 +175,7 @@ public class DomainEventTests
         Assert.Equal(["Added", "Modified", "Deleted"], entries.Select(e => e.Action));
         Assert.All(entries, e => Assert.Equal(("Item", "System"), (e.EntityName, e.User)));
         Assert.Contains(entries[0].Changes, c => c is { PropertyName: "Name", OriginalValue: null, CurrentValue: "pen" });
+        Assert.Equal(item.Id.ToString(), Assert.Single(entries[0].Changes, c => c.PropertyName == "Id").CurrentValue);
         var modified = Assert.Single(entries[1].Changes, c => c.PropertyName == "Name");
         Assert.Equal(("pen", "ink"), (modified.OriginalValue, modified.CurrentValue));
         Assert.Contains(entries[2].Changes, c => c is { PropertyName: "Name", OriginalValue: "ink", CurrentValue: null });

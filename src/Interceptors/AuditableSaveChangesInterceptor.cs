@@ -34,7 +34,7 @@ public sealed class AuditableSaveChangesInterceptor : SaveChangesInterceptor
     /// their states and original values and has not detached deleted rows.
     /// </summary>
     private EntityEntry<IEntity>[] _entriesWithEvents = [];
-    private List<AuditEntry> _auditEntries = [];
+    private List<(EntityEntry<IEntity> Entry, AuditEntry Audit)> _auditEntries = [];
 
     public AuditableSaveChangesInterceptor(
         ILogger<AuditableSaveChangesInterceptor> logger,
@@ -112,13 +112,18 @@ public sealed class AuditableSaveChangesInterceptor : SaveChangesInterceptor
     }
 
 
-    private async ValueTask InsertAuditEntriesAsync(List<AuditEntry> auditEntries, CancellationToken ct = default)
+    private async ValueTask InsertAuditEntriesAsync(List<(EntityEntry<IEntity> Entry, AuditEntry Audit)> auditEntries, CancellationToken ct = default)
     {
         if (auditEntries.Count == 0)
             return;
 
+        // An added row's values are read again after the save, so keys and other values that the
+        // database generated are the ones it wrote.
+        foreach (var (entry, auditEntry) in auditEntries.Where(a => a.Audit.Action == nameof(EntityState.Added)))
+            auditEntry.Changes.ForEach(c => c.CurrentValue = entry.Property(c.PropertyName).CurrentValue?.ToString());
+
         await using var auditDbContext = await _auditDbContextFactory.CreateDbContextAsync(ct);
-        auditDbContext.AuditEntries.AddRange(auditEntries);
+        auditDbContext.AuditEntries.AddRange(auditEntries.Select(a => a.Audit));
         await auditDbContext.SaveChangesAsync(ct);
     }
 
@@ -135,7 +140,7 @@ public sealed class AuditableSaveChangesInterceptor : SaveChangesInterceptor
             .ToArray();
         _auditEntries = _entriesWithEvents
             .Where(e => e.State is EntityState.Added or EntityState.Modified or EntityState.Deleted)
-            .Select(e => new AuditEntry
+            .Select(e => (e, new AuditEntry
             {
                 EntityName = e.Entity.GetType().Name,
                 Action = e.State.ToString(),
@@ -150,7 +155,7 @@ public sealed class AuditableSaveChangesInterceptor : SaveChangesInterceptor
                         CurrentValue = e.State == EntityState.Deleted ? null : p.CurrentValue?.ToString()
                     })
                     .ToList()
-            })
+            }))
             .ToList();
     }
 

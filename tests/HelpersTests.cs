@@ -133,12 +133,14 @@ public class HelpersTests
         Assert.Equal(Text("a", "b"), Text("a", "b"));
         Assert.NotEqual(Text("a", "b"), Text("a", "c"));
         Assert.Equal(Ids(id, Guid.Empty), Ids(Guid.Empty, id));
+        Assert.Single(new[] { Ids(id, Guid.Empty), Ids(Guid.Empty, id) }.Distinct());
+        Assert.True(new CustomizableValueDto { Value = new List<Guid> { id } }.Equals(new CustomizableValueDto { Value = new List<Guid> { id } }));
         Assert.NotEqual(Ids(id), Ids(Guid.Empty));
         Assert.False(Ids(id).Equals(Text("a", "b")));
 
         HttpResponseException[] exceptions = [new HttpBadRequestException(), new HttpUnauthorizedException(), new HttpForbiddenException(), new HttpNotFoundException(), new HttpUnprocessableEntityException()];
         Assert.Equal([400, 401, 403, 404, 422], exceptions.Select(e => (int)e.StatusCode));
-        Assert.Equal(["6.5.1", "3.1", "6.5.3", "6.5.4"], exceptions.Take(4).Select(e => e.Type.Split("section-")[1]));
+        Assert.Equal(["rfc7231#section-6.5.1", "rfc7235#section-3.1", "rfc7231#section-6.5.3", "rfc7231#section-6.5.4"], exceptions.Take(4).Select(e => e.Type.Split('/')[^1]));
         Assert.Equal("You are not allowed to access this ressource.", exceptions[2].Title);
         var titled = new HttpNotFoundException("missing", "Gone");
         Assert.Equal(("missing", "Gone", 404), (titled.Message, titled.Title, (int)titled.StatusCode));

@@ -41,17 +41,19 @@ public class CustomizableValueDto : IEquatable<CustomizableValueDto>
 
     public override int GetHashCode()
     {
-        // Hashes the lists by reference, so lists equal in content may still hash differently.
-        return (IsCustomized, Value, CustomizedValue).GetHashCode();
+        return HashCode.Combine(IsCustomized, HashValue(Value), HashValue(CustomizedValue));
     }
+
+    // A list hashes by its count and distinct ids, not by order, as Equals compares it.
+    private static int HashValue(OneOf<string, List<Guid>> value)
+        => value.Match(text => text?.GetHashCode() ?? 0, ids => ids.Distinct().Aggregate(ids.Count, (hash, id) => hash ^ id.GetHashCode()));
 
     private bool EqualsFieldBasic(CustomizableValueDto other)
     {
-        // Assumes CustomizedValue holds text too; AsT0 throws if it holds a list.
         return other.Value.IsT0 &&
                IsCustomized == other.IsCustomized &&
                Value.AsT0 == other.Value.AsT0 &&
-               CustomizedValue.AsT0 == other.CustomizedValue.AsT0;
+               SameValue(CustomizedValue, other.CustomizedValue);
     }
 
     private bool EqualFieldList(CustomizableValueDto other)
@@ -61,14 +63,14 @@ public class CustomizableValueDto : IEquatable<CustomizableValueDto>
             return false;
         }
 
-        var v = Value.AsT1;
-        var cv = CustomizedValue.AsT1;
-        var otherV = other.Value.AsT1;
-        var otherCv = other.CustomizedValue.AsT1;
         return IsCustomized == other.IsCustomized &&
-               v.Count == otherV.Count &&
-               v.TrueForAll(otherV.Contains) &&
-               cv.Count == otherCv.Count &&
-               cv.TrueForAll(otherCv.Contains);
+               SameValue(Value, other.Value) &&
+               SameValue(CustomizedValue, other.CustomizedValue);
     }
+
+    // Text compares as text, a list as the same ids in any order; a text and a list differ.
+    private static bool SameValue(OneOf<string, List<Guid>> value, OneOf<string, List<Guid>> other)
+        => value.Match(
+            text => other.IsT0 && text == other.AsT0,
+            ids => other.IsT1 && ids.Count == other.AsT1.Count && ids.TrueForAll(other.AsT1.Contains));
 }

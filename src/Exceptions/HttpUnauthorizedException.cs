@@ -6,7 +6,7 @@ public class HttpUnauthorizedException : HttpResponseException
     /// <summary>
     /// Type cites the HTTP specification section on authentication for a 401 response.
     /// </summary>
-    public override string Type { get; set; } = "https://tools.ietf.org/html/rfc7231#section-3.1";
+    public override string Type { get; set; } = "https://tools.ietf.org/html/rfc7235#section-3.1";
     public override string Title { get; set; } = "An unauthorized operation was performed.";
 
     public HttpUnauthorizedException() { }

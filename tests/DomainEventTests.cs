@@ -112,6 +112,10 @@ public class DomainEventTests
         await db.SaveChangesAsync(o => o.RaiseDomainEvents = false);
         Assert.Single(events);
 
+        db.Items.Add(new Item { Name = "sync" });
+        db.SaveChanges();
+        Assert.Equal("sync Added", events[^1] is ItemChanged e ? $"{e.OriginalName} {e.State}" : null);
+
         db.Items.Add(new Item { Name = "a" });
         var error = await Assert.ThrowsAsync<ArgumentException>(() => db.SaveChangesAsync());
         Assert.Equal("Key (name)=(a) already exists.", error.Message);
@@ -179,6 +183,15 @@ public class DomainEventTests
         var modified = Assert.Single(entries[1].Changes, c => c.PropertyName == "Name");
         Assert.Equal(("pen", "ink"), (modified.OriginalValue, modified.CurrentValue));
         Assert.Contains(entries[2].Changes, c => c is { PropertyName: "Name", OriginalValue: "ink", CurrentValue: null });
+
+        // Neither a failed bulk save nor the drained bulk queues of the last save publish anything later.
+        db.Items.AddRange(new Item { Name = "x" }, new Item { Name = null! });
+        Assert.Throws<DbUpdateException>(() => db.SaveChanges());
+        db.ChangeTracker.Clear();
+        events.Clear();
+        db.Items.Add(new Item { Name = "y" });
+        await db.SaveChangesAsync();
+        Assert.Equal("y Added", Assert.Single(events) is ItemChanged e ? $"{e.OriginalName} {e.State}" : null);
     }
 
 }

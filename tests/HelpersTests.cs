@@ -43,11 +43,13 @@ public class HelpersTests
         Assert.Equal("P1DT2H3M4S", new TimeSpan(1, 2, 3, 4).TimeSpanToIso8601Duration());
         Assert.Equal("P1M2DT3H", Iso8601DurationHelpers.GetIso8601Duration(new DateTime(2026, 1, 30), new DateTime(2026, 3, 2, 3, 0, 0)));
         Assert.Equal(TimeSpan.FromMinutes(90), "PT1H30M".Iso8601DurationToTimeSpan());
+        Assert.Equal(TimeSpan.FromDays(425), "P1Y2M".Iso8601DurationToTimeSpan());
         Assert.Null(" ".Iso8601DurationToTimeSpan());
         Assert.Null("P1X".Iso8601DurationToTimeSpan());
 
         var validator = new BookingValidator();
         Assert.True(validator.Validate(new Booking("P2D")).IsValid);
+        Assert.True(validator.Validate(new Booking("P3Y6M4DT12H30M5S")).IsValid);
         Assert.True(validator.Validate(new Booking(null)).IsValid);
         Assert.Equal("Must be positive", Assert.Single(validator.Validate(new Booking("-P2D")).Errors).ErrorMessage);
         Assert.StartsWith("'Duration' is not valid.", Assert.Single(validator.Validate(new Booking("P-2D")).Errors).ErrorMessage);

@@ -37,7 +37,8 @@ public class MigrationTests
     public async Task Enum_values_are_added_renamed_moved_removed_and_sorted(bool persistence)
     {
         var db = Services.FreshDatabase(persistence ? "enum_persistence" : "enum_legacy");
-        Services.Scalar(db, "CREATE TYPE public.mood AS ENUM ('sad', 'happy'); CREATE TABLE feelings (mood public.mood); INSERT INTO feelings VALUES ('sad'), ('happy');");
+        Services.Scalar(db, "CREATE TYPE public.mood AS ENUM ('sad', 'happy'); CREATE TABLE feelings (mood public.mood); INSERT INTO feelings VALUES ('sad'), ('happy');"
+            + "CREATE TABLE \"Moods\" (\"Mood\" public.mood); INSERT INTO \"Moods\" VALUES ('sad');");
 
         var add = persistence ? new Action<MigrationBuilder, string, string, string, string?, string?>(Persistence.AddEnumValue) : Legacy.AddEnumValue;
         var rename = persistence ? new Action<MigrationBuilder, string, string, string, string>(Persistence.RenameEnumValue) : Legacy.RenameEnumValue;
@@ -62,6 +63,7 @@ public class MigrationTests
         });
         Assert.Equal("angry,glad,calm", Labels(db));
         Assert.Equal("calm,glad", Rows(db));
+        Assert.Equal("calm", Rows(db, "\"Moods\"", "\"Mood\""));
 
         await Migrate(db, m => reorder(m, "public", "mood"));
         Assert.Equal("angry,calm,glad", Labels(db));

@@ -83,7 +83,7 @@ public class OrdersController(IMediator mediator, ILogger<OrdersController> logg
     public string[] Me()
     {
         logger.LogInformation("Who am I");
-        return [User.GetIdentityUserId().ToString(), User.FindFirst("sub")!.Value];
+        return [User.TryGetIdentityUserId().ToString(), User.FindFirst("sub")?.Value ?? ""];
     }
 }
 
@@ -216,11 +216,11 @@ public class WebHostTests(WebHost host) : IClassFixture<WebHost>
     {
         using var signIn = new HttpClient { BaseAddress = new Uri(host.SignIn.Urls.Single()) };
         var user = Guid.NewGuid();
-        async Task<HttpResponseMessage> Me(string? audience)
+        async Task<HttpResponseMessage> Me(string? audience, bool withSubject = true)
         {
             var request = new HttpRequestMessage(HttpMethod.Get, "/api/orders/me");
             if (audience is not null)
-                request.Headers.Authorization = new("Bearer", await signIn.GetStringAsync($"/token?sub={user}&aud={audience}"));
+                request.Headers.Authorization = new("Bearer", await signIn.GetStringAsync($"/token?{(withSubject ? $"sub={user}&" : "")}aud={audience}"));
             return await Client.SendAsync(request);
         }
 
@@ -232,6 +232,7 @@ public class WebHostTests(WebHost host) : IClassFixture<WebHost>
         Assert.Equal(user.ToString(), logged["SubClaim"].ToString());
         Assert.Equal(Environment.GetEnvironmentVariable("POD_NAME") ?? "NoPodName", ((ScalarValue)logged["POD_NAME"]).Value);
         Assert.True(logged.ContainsKey("NODE_NAME") && logged.ContainsKey("POD_NAMESPACE") && logged.ContainsKey("POD_IP") && logged.ContainsKey("EnvironmentName"));
+        Assert.Equal(["", ""], await (await Me("api", withSubject: false)).Content.ReadFromJsonAsync<string[]>());
     }
 
     [Fact]

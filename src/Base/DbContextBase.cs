@@ -39,7 +39,7 @@ public abstract class DbContextBase : DbContext
         // states read here would then be gone.
         var response = PostgresExceptionHelpers.HandlePostgresException(() => base.SaveChanges(acceptAllChangesOnSuccess));
         if (entitiesWithDomainEvents is not null)
-            Task.Run(async () => await PublishDomainEventAsync(entitiesWithDomainEvents));
+            PublishDomainEventAsync(entitiesWithDomainEvents).GetAwaiter().GetResult();
         
         return response;
     }

@@ -10,7 +10,7 @@ public abstract class AuditableEntity : Entity, IAuditableEntity
 {
     public Guid CreatedBy { get; set; }
 
-    public DateTime CreatedUtc { get; }
+    public DateTime CreatedUtc { get; set; }
 
     public Guid LastModifiedBy { get; set; }
 

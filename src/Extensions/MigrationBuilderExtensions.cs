@@ -79,9 +79,9 @@ namespace dalrimex.Core.Extensions
                         column_name := column_data.column_name;
                         EXECUTE format(
                             '
-                                UPDATE %s.%s
-                                SET %s = ''{EscapeLiteral(EscapeLiteral(newValue))}''
-                                where %s = ''{EscapeLiteral(EscapeLiteral(oldValue))}''
+                                UPDATE %I.%I
+                                SET %I = ''{EscapeLiteral(EscapeLiteral(newValue))}''
+                                where %I = ''{EscapeLiteral(EscapeLiteral(oldValue))}''
                             ',
                             table_schema, table_name, column_name, column_name
                         );
@@ -215,10 +215,10 @@ namespace dalrimex.Core.Extensions
                         column_name := column_data.column_name;
                         EXECUTE format(
                             '
-                                ALTER TABLE %s.%s
-                                ALTER COLUMN %s
+                                ALTER TABLE %I.%I
+                                ALTER COLUMN %I
                                 TYPE {schema}.{newEnumName}
-                                USING %s::text::{schema}.{newEnumName};
+                                USING %I::text::{schema}.{newEnumName};
                             ',
                             table_schema, table_name, column_name, column_name
                         );

@@ -30,7 +30,7 @@ public static class Iso8601DurationHelpers
             return null;
         }
 
-        return parseResult.Value.ToDuration().ToTimeSpan();
+        return parseResult.Value.ToTimeSpan();
     }
 
     public static bool ValidateIso8601Duration<TCommand>(this ValidationContext<TCommand> context, string propertyName,
@@ -60,7 +60,7 @@ public static class Iso8601DurationHelpers
 
         if (parseResult.Success)
         {
-            timeSpanDuration = parseResult.Value.ToDuration().ToTimeSpan();
+            timeSpanDuration = parseResult.Value.ToTimeSpan();
         }
         else
         {
@@ -86,6 +86,13 @@ public static class Iso8601DurationHelpers
 
         return parseResult.Success;
     }
+
+    /// <summary>
+    /// Years and months have no fixed length; they count as 365 and 30 days.
+    /// </summary>
+    private static TimeSpan ToTimeSpan(this Period period) =>
+        (new PeriodBuilder(period) { Years = 0, Months = 0 }.Build().ToDuration()
+         + Duration.FromDays(365L * period.Years + 30L * period.Months)).ToTimeSpan();
 
     private static string FormatIso(this Period period)
     {

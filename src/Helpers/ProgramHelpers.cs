@@ -170,7 +170,8 @@ public static class ProgramHelpers
     {
         if (context.Principal?.Identity is ClaimsIdentity identity
             && context.SecurityToken is var token
-            && token is System.IdentityModel.Tokens.Jwt.JwtSecurityToken jwtToken)
+            && token is System.IdentityModel.Tokens.Jwt.JwtSecurityToken jwtToken
+            && jwtToken.Payload.Sub is not null)
             identity.AddClaim(new Claim("sub", jwtToken.Payload.Sub));
 
         return Task.CompletedTask;

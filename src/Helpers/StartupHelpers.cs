@@ -196,7 +196,8 @@ public static class StartupHelpers
     {
         // Only JwtSecurityToken is handled; other token types get no extra claim.
         if (context.Principal?.Identity is ClaimsIdentity claimsIdentity
-            && context.SecurityToken is System.IdentityModel.Tokens.Jwt.JwtSecurityToken jwt)
+            && context.SecurityToken is System.IdentityModel.Tokens.Jwt.JwtSecurityToken jwt
+            && jwt.Payload.Sub is not null)
         {
             claimsIdentity.AddClaim(new Claim("sub", jwt.Payload.Sub));
         }

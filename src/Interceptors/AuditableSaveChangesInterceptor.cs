@@ -24,8 +24,8 @@ public sealed class AuditableSaveChangesInterceptor : SaveChangesInterceptor
     private readonly string _user;
 
     /// <summary>
-    /// Bulk changes by entity type and state. This lives on the interceptor, so it spans every save
-    /// handled by this instance and is emptied only as each queue is drained on publish.
+    /// Bulk changes by entity type and state, for the save in progress. It is emptied as each save
+    /// begins.
     /// </summary>
     private readonly ConcurrentDictionary<Type, ConcurrentDictionary<EntityState, ConcurrentQueue<EntityOriginalValue>>> _entitiesByStateByType = new();
 
@@ -190,6 +190,8 @@ public sealed class AuditableSaveChangesInterceptor : SaveChangesInterceptor
 
     private void ManageSynchronizableEntities(DbContext dbContext)
     {
+        // Each save starts with empty bulk queues, so a failed or earlier save leaves nothing to publish.
+        _entitiesByStateByType.Clear();
         // Entities that already carry events are skipped, so events the caller raised by hand are
         // not doubled.
         var entitiesByType = dbContext.ChangeTracker
@@ -310,8 +312,7 @@ public sealed class AuditableSaveChangesInterceptor : SaveChangesInterceptor
     {
         var bulkEventData = new List<BulkedEventData>();
 
-        // Draining the queue empties it, so each queued entity is published only once. The emptied
-        // queue stays in the dictionary, though.
+        // Draining the queue empties it, so each queued entity is published only once.
         while (entities.TryDequeue(out var entity))
             bulkEventData.Add(
                 new BulkedEventData

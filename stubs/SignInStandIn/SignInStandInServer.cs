@@ -1,7 +1,7 @@
 // A plain stand-in for the sign-in service (a sign-in service is not rebuilt here). On a loopback address
 // it serves what JWT bearer sign-in reads from its authority: the OpenID discovery document and the public
-// key of an RSA key it makes at start; and GET /token?sub=...&aud=... issues a token for that subject and
-// audience, signed with that key, valid for an hour.
+// key of an RSA key it makes at start; and GET /token?sub=...&aud=... issues a token for that subject (none
+// when sub is left out, as for a client) and audience, signed with that key, valid for an hour.
 using System.Security.Claims;
 using System.Security.Cryptography;
 using Microsoft.IdentityModel.JsonWebTokens;
@@ -39,11 +39,11 @@ public static class SignInStandInServer
                 }
             }
         }));
-        app.MapGet("/token", (HttpRequest request, string sub, string aud) => new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
+        app.MapGet("/token", (HttpRequest request, string? sub, string aud) => new JsonWebTokenHandler().CreateToken(new SecurityTokenDescriptor
         {
             Issuer = Issuer(request),
             Audience = aud,
-            Subject = new ClaimsIdentity([new Claim(JwtRegisteredClaimNames.Sub, sub)]),
+            Subject = new ClaimsIdentity(sub is null ? [] : [new Claim(JwtRegisteredClaimNames.Sub, sub)]),
             Expires = DateTime.UtcNow.AddHours(1),
             SigningCredentials = new SigningCredentials(key, SecurityAlgorithms.RsaSha256)
         }));

@@ -71,9 +71,9 @@ public static class MigrationBuilderExtensions
                     column_name := column_data.column_name;
                     EXECUTE format(
                         '
-                            UPDATE %s.%s
-                            SET %s = ''%NEW_ENUM_VALUE%''
-                            where %s = ''%OLD_ENUM_VALUE%''
+                            UPDATE %I.%I
+                            SET %I = ''%NEW_ENUM_VALUE%''
+                            where %I = ''%OLD_ENUM_VALUE%''
                         ',
                         table_schema, table_name, column_name, column_name
                     );
@@ -349,10 +349,10 @@ public static class MigrationBuilderExtensions
                     column_name := column_data.column_name;
                     EXECUTE format(
                         '
-                            ALTER TABLE %s.%s
-                            ALTER COLUMN %s
+                            ALTER TABLE %I.%I
+                            ALTER COLUMN %I
                             TYPE %SCHEMA%.%ENUM_NAME%
-                            USING %s::text::%SCHEMA%.%ENUM_NAME%;
+                            USING %I::text::%SCHEMA%.%ENUM_NAME%;
                         ',
                         table_schema, table_name, column_name, column_name
                     );

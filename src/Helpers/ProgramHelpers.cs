@@ -169,8 +169,7 @@ public static class ProgramHelpers
     private static Task GetUserInfo(TokenValidatedContext context)
     {
         if (context.Principal?.Identity is ClaimsIdentity identity
-            && context.SecurityToken is var token
-            && token is System.IdentityModel.Tokens.Jwt.JwtSecurityToken jwtToken
+            && context.SecurityToken is System.IdentityModel.Tokens.Jwt.JwtSecurityToken jwtToken
             && jwtToken.Payload.Sub is not null)
             identity.AddClaim(new Claim("sub", jwtToken.Payload.Sub));
 

@@ -32,17 +32,17 @@ public static class StartupHelpers
     public static IServiceCollection AddCorsServices(this IServiceCollection services, IConfiguration configuration)
     {
         // Throws NullReferenceException when the section is absent, because Get returns null.
-        var cnf = configuration.GetSection(nameof(CorsConfiguration)).Get<CorsConfiguration>();
+        var corsConfiguration = configuration.GetSection(nameof(CorsConfiguration)).Get<CorsConfiguration>();
         services.AddCors(options =>
         {
             options.AddDefaultPolicy(builder =>
             {
                 // Only one of the two origin rules is applied; when any origin is allowed,
                 // CorsAllowOrigins is ignored.
-                if (cnf.CorsAllowAnyOrigin)
+                if (corsConfiguration.CorsAllowAnyOrigin)
                     builder.AllowAnyOrigin();
                 else
-                    builder.WithOrigins(cnf.CorsAllowOrigins);
+                    builder.WithOrigins(corsConfiguration.CorsAllowOrigins);
                 builder
                     .AllowAnyHeader()
                     .AllowAnyMethod()
@@ -62,8 +62,7 @@ public static class StartupHelpers
     
     public static void AddSwaggerServices(this IServiceCollection services, IConfiguration configuration, string xmlPath)
     {
-        var configurationSection = configuration.GetSection(nameof(SwaggerConfiguration));
-        var conf = configurationSection.Get<SwaggerConfiguration>();
+        var swaggerConfiguration = configuration.GetSection(nameof(SwaggerConfiguration)).Get<SwaggerConfiguration>();
             
         // Builds a separate provider only to read the API versions, so API versioning must be
         // registered before this call or resolving the description provider throws.
@@ -74,7 +73,7 @@ public static class StartupHelpers
             foreach (var version in versionProvider.ApiVersionDescriptions.Select(x => x.ApiVersion))
                 options.SwaggerDoc($"v{version}", new()
                 {
-                    Title = $"{conf.Title} {version}",
+                    Title = $"{swaggerConfiguration.Title} {version}",
                     Version = version.ToString()
                 });
 

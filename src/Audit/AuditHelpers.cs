@@ -31,7 +31,7 @@ public static class AuditHelpers {
             ServiceLifetime.Singleton);
     }
 
-    public static void AddAuditConfiguration(this IServiceCollection c) {
+    public static void AddAuditConfiguration(this IServiceCollection services) {
         // Registering a class map twice throws, so this must run only once per process.
         BsonClassMap.RegisterClassMap<AuditEntry>(cm => {
             cm.AutoMap();

@@ -1,3 +1,5 @@
+using Microsoft.AspNetCore.Http;
+
 namespace dalrimex.Core.Exceptions;
 
 public class HttpBadRequestException : HttpResponseException
@@ -5,7 +7,7 @@ public class HttpBadRequestException : HttpResponseException
     /// <summary>
     /// Type cites the HTTP specification section for this status.
     /// </summary>
-    public override short StatusCode { get; set; } = 400;
+    public override short StatusCode { get; set; } = StatusCodes.Status400BadRequest;
     public override string Type { get; set; } = "https://tools.ietf.org/html/rfc7231#section-6.5.1";
     public override string Title { get; set; } = "An invalid operation was performed.";
 

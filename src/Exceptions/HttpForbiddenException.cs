@@ -1,3 +1,5 @@
+using Microsoft.AspNetCore.Http;
+
 namespace dalrimex.Core.Exceptions;
 
 /// <summary>
@@ -5,7 +7,7 @@ namespace dalrimex.Core.Exceptions;
 /// </summary>
 public class HttpForbiddenException : HttpResponseException
 {
-    public override short StatusCode { get; set; } = 403;
+    public override short StatusCode { get; set; } = StatusCodes.Status403Forbidden;
     public override string Type { get; set; } = "https://tools.ietf.org/html/rfc7231#section-6.5.3";
     public override string Title { get; set; } = "You are not allowed to access this ressource.";
 

@@ -1,8 +1,10 @@
+using Microsoft.AspNetCore.Http;
+
 namespace dalrimex.Core.Exceptions;
 
 public class HttpNotFoundException : HttpResponseException
 {
-    public override short StatusCode { get; set; } = 404;
+    public override short StatusCode { get; set; } = StatusCodes.Status404NotFound;
     /// <summary>
     /// Type cites the HTTP specification section for a 404 response.
     /// </summary>

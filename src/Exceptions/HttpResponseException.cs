@@ -1,3 +1,5 @@
+using Microsoft.AspNetCore.Http;
+
 namespace dalrimex.Core.Exceptions;
 
 /// <summary>
@@ -6,7 +8,7 @@ namespace dalrimex.Core.Exceptions;
 /// </summary>
 public abstract class HttpResponseException : Exception
 {
-    public virtual short StatusCode { get; set; } = 500;
+    public virtual short StatusCode { get; set; } = StatusCodes.Status500InternalServerError;
     public virtual string Type { get; set; } = "https://tools.ietf.org/html/rfc7231#section-6.6.1";
     public virtual string Title { get; set; } = string.Empty;
 

@@ -1,8 +1,10 @@
+using Microsoft.AspNetCore.Http;
+
 namespace dalrimex.Core.Exceptions;
 
 public class HttpUnauthorizedException : HttpResponseException
 {
-    public override short StatusCode { get; set; } = 401;
+    public override short StatusCode { get; set; } = StatusCodes.Status401Unauthorized;
     /// <summary>
     /// Type cites the HTTP specification section on authentication for a 401 response.
     /// </summary>

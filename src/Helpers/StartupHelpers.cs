@@ -112,14 +112,14 @@ public static class StartupHelpers
         // Runs after GetTraceId is set and before the mappings here, so the shared validation
         // mappings are registered first.
         Extensions.ProblemDetailExtensions.ConfigureProblemDetailOptions(options);
-        options.MapToStatusCode<HttpBadRequestException>(400);
-        options.MapToStatusCode<SieveException>(400);
-        options.MapToStatusCode<HttpUnauthorizedException>(401);
-        options.MapToStatusCode<HttpForbiddenException>(403);
-        options.MapToStatusCode<HttpNotFoundException>(404);
+        options.MapToStatusCode<HttpBadRequestException>(StatusCodes.Status400BadRequest);
+        options.MapToStatusCode<SieveException>(StatusCodes.Status400BadRequest);
+        options.MapToStatusCode<HttpUnauthorizedException>(StatusCodes.Status401Unauthorized);
+        options.MapToStatusCode<HttpForbiddenException>(StatusCodes.Status403Forbidden);
+        options.MapToStatusCode<HttpNotFoundException>(StatusCodes.Status404NotFound);
         // Exception is the catch-all and maps to 500, while the more specific exception types
         // above keep their own status codes.
-        options.MapToStatusCode<Exception>(500);
+        options.MapToStatusCode<Exception>(StatusCodes.Status500InternalServerError);
     }
     
     public static IServiceCollection AddHealthChecks(this IServiceCollection services, IConfiguration configuration,

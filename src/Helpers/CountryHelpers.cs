@@ -13,11 +13,9 @@ public static class CountryHelpers
         var useDefaultLanguage = string.IsNullOrWhiteSpace(language) ||
                                  language.Equals(DefaultLanguage, StringComparison.InvariantCultureIgnoreCase);
 
-        var countries = RestCountriesService.GetAllCountries()
+        return RestCountriesService.GetAllCountries()
             .Select(x => ToCountry(x, useDefaultLanguage, language))
             .OrderBy(x => x.Name);
-
-        return countries;
     }
 
     public static bool TryParseCountryByCca2(string cca2, out Country? country, string language = "eng")

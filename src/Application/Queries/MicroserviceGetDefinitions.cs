@@ -190,10 +190,8 @@ public static class MicroserviceGetDefinitions
             if (excludedForeignKeys is not null)
                 navigations = navigations.Where(x => !excludedForeignKeys.Contains(x.TargetEntityType.ClrType));
 
-            var navigationNames = navigations
+            return navigations
                 .Select(x => x.Name);
-
-            return navigationNames;
         }
 
         private static void AddResources(IEntityType entityType, Query request, EntityDefinitionsDto entityDefinitions)

@@ -21,7 +21,7 @@ public static class FusionCacheExtensions
         // All this options are from the default configuration
         // https://github.com/ZiggyCreatures/FusionCache/blob/f2d3fa97a85db72c9b3fdfcb31aaac0142660c3b/docs/StandardOptionsConfiguration.md
         // So we DO NOT rely on default configurations beacuse it may change in the future so we want to protect against that.
-        var fusionCacheEntryOptions = new FusionCacheEntryOptions
+        return new FusionCacheEntryOptions
         {
             Duration = TimeSpan.FromMinutes(5),
             IsFailSafeEnabled = true,
@@ -35,8 +35,6 @@ public static class FusionCacheExtensions
             DistributedCacheHardTimeout = TimeSpan.FromSeconds(2),
             AllowBackgroundDistributedCacheOperations = true, // Background Fault-Tolerance and Auto-Recovery
         };
-
-        return fusionCacheEntryOptions;
     }
 
     /// <summary>

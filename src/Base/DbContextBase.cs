@@ -234,7 +234,7 @@ public abstract class DbContextBase : DbContext
             {
                 EntityType = entitiesByState.Key,
                 EntityState = entityOriginalValues.Key,
-                Data = ToBulkEventData(entitiesByState.Key, entityOriginalValues.Value)
+                Data = ToBulkEventData(entityOriginalValues.Value)
             };
             await _domainEventDispatcher!.Publish(bulkEvent, cancellationToken);
         }
@@ -243,13 +243,13 @@ public abstract class DbContextBase : DbContext
     /// <summary>
     /// Dequeuing drains the queue, so a second call on the same result yields an empty list.
     /// </summary>
-    private static List<BulkedEventData> ToBulkEventData(Type type, ConcurrentQueue<EntityOriginalValue> entities)
+    private static List<BulkedEventData> ToBulkEventData(ConcurrentQueue<EntityOriginalValue> entities)
     {
         List<BulkedEventData> bulkedEventData = new();
         while (entities.TryDequeue(out var entity))
             bulkedEventData.Add(new BulkedEventData
             {
-                Entity = Convert.ChangeType(entity.Entity, type),
+                Entity = entity.Entity,
                 OriginalValue = entity.OriginalValue
             });
         

@@ -299,7 +299,7 @@ public sealed class AuditableSaveChangesInterceptor : SaveChangesInterceptor
                 {
                     EntityType = entitiesByStateByType.Key,
                     EntityState = entitiesByState.Key,
-                    Data = ToBulkEventData(entitiesByStateByType.Key, entitiesByState.Value)
+                    Data = ToBulkEventData(entitiesByState.Value)
                 };
 
                 await _domainEventBus.Publish(bulkEvent, ct);
@@ -308,7 +308,7 @@ public sealed class AuditableSaveChangesInterceptor : SaveChangesInterceptor
         }
     }
 
-    private static List<BulkedEventData> ToBulkEventData(Type type, ConcurrentQueue<EntityOriginalValue> entities)
+    private static List<BulkedEventData> ToBulkEventData(ConcurrentQueue<EntityOriginalValue> entities)
     {
         var bulkEventData = new List<BulkedEventData>();
 
@@ -317,7 +317,7 @@ public sealed class AuditableSaveChangesInterceptor : SaveChangesInterceptor
             bulkEventData.Add(
                 new BulkedEventData
                 {
-                    Entity = Convert.ChangeType(entity.Entity, type),
+                    Entity = entity.Entity,
                     OriginalValue = entity.OriginalValue
                 });
 
